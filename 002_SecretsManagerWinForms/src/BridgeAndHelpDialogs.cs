@@ -58,9 +58,9 @@ internal sealed class TextPromptForm : Form
     /// the control.
     /// </summary>
     public void ForgetValue() => _value.Clear();
-    public TextPromptForm(string title, string prompt, string initial = "", bool password = false)
+    public TextPromptForm(string title, string prompt, string initial = "", bool secret = false)
     {
-        Text = title; Width = 440; Height = 190; StartPosition = FormStartPosition.CenterParent; _value.Text = initial; _value.UseSystemPasswordChar = password; AppIcon.Apply(this);
+        Text = title; Width = 440; Height = 190; StartPosition = FormStartPosition.CenterParent; _value.Text = initial; _value.UseSystemPasswordChar = secret; AppIcon.Apply(this);
         var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(18), WrapContents = false };
         panel.Controls.Add(Theme.Label(prompt, false)); panel.Controls.Add(_value);
         // An empty entry is ignored, so an OK result always carries non-empty text.

@@ -20,7 +20,7 @@ internal sealed class MainForm : Form
     private readonly SplitContainer _split = new() { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
     private readonly TreeView _categories = new() { Dock = DockStyle.Fill, HideSelection = false, AccessibleName = "Vault categories and saved views" };
     private readonly ListView _records = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, AccessibleName = "Vault records" };
-    private readonly TextBox _search = new() { PlaceholderText = "Search names, domains, users, categories, field labels...", Dock = DockStyle.Fill, AccessibleName = "Search safe record metadata" };
+    private readonly TextBox _search = new() { Dock = DockStyle.Fill, AccessibleName = "Search safe record metadata" };
     private readonly Label _status = new() { AutoSize = true, ForeColor = Color.DimGray };
     private readonly System.Windows.Forms.Timer _inactivity = new() { Interval = 15_000 };
     private DateTime _lastActivityUtc = DateTime.UtcNow;
