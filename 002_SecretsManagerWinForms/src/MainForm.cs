@@ -29,9 +29,10 @@ internal sealed class MainForm : Form
     {
         public bool PreFilterMessage(ref Message m)
         {
-            // Window messages in this range are keyboard and mouse input, so any of them resets
-            // the inactivity clock; everything else passes through untouched.
-            if (m.Msg is >= 0x100 and <= 0x20E)
+            // Window messages in these ranges are keyboard and mouse input, so any of them resets
+            // the inactivity clock; everything else, the inactivity timer's own WM_TIMER among
+            // them, passes through untouched.
+            if (m.Msg is >= 0x100 and <= 0x109 or >= 0x200 and <= 0x20E)
             {
                 activity();
             }

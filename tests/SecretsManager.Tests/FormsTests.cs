@@ -49,4 +49,20 @@ public sealed class FormsTests : IDisposable
         Assert.Equal(("Work", work.Id), (Assert.Single(data.Categories).Name, data.Categories[0].Id));
         Assert.Equal(work.Id, record.CategoryId);
     }
+
+    [Fact]
+    public void OnlyKeyboardAndMouseInputCountsAsActivityForTheAutoLock()
+    {
+        // The inactivity timer's own WM_TIMER must not reset the clock it checks, or the window
+        // would never lock.
+        var seen = new List<int>();
+        var type = typeof(MainForm).GetNestedType("ActivityFilter", System.Reflection.BindingFlags.NonPublic)!;
+        var filter = (IMessageFilter)Activator.CreateInstance(type, (Action)(() => seen.Add(0)))!;
+        foreach (var msg in new[] { 0x100, 0x113, 0x201 })
+        {
+            var message = Message.Create(IntPtr.Zero, msg, IntPtr.Zero, IntPtr.Zero);
+            Assert.False(filter.PreFilterMessage(ref message));
+        }
+        Assert.Equal(2, seen.Count);
+    }
 }
