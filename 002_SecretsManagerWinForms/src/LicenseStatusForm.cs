@@ -13,7 +13,7 @@ namespace SecretsManager.WinForms;
 internal sealed class LicenseStatusForm : Form
 {
     private readonly ISecretsManagerLicenseService _service;
-    private readonly Label _status = new() { AutoSize = true, MaximumSize = new Size(520, 0), Margin = new Padding(3, 6, 3, 12) };
+    private readonly Label _status = new() { AutoSize = true, MinimumSize = new Size(520, 80), MaximumSize = new Size(520, 0), Margin = new Padding(3, 6, 3, 12) };
     private readonly TextBox _key = new() { Width = 360, AccessibleName = "License key" };
     private readonly TextBox _email = new() { Width = 360, AccessibleName = "Customer email (optional)" };
     private readonly FlowLayoutPanel _buttons = new() { AutoSize = true, WrapContents = true, MaximumSize = new Size(540, 0) };

@@ -36,6 +36,10 @@ internal sealed class RecordDialog : Form
         {
             if (e.ColumnIndex == 1 && e.Value is string value && _fields.Rows[e.RowIndex].Cells[2].Value is true) { e.Value = new string('•', value.Length); e.FormattingApplied = true; }
         };
+        // A tick is committed at once and the row repainted, so the value is masked as soon as it
+        // is marked sensitive.
+        _fields.CurrentCellDirtyStateChanged += (_, _) => { if (_fields.CurrentCell is DataGridViewCheckBoxCell) _fields.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+        _fields.CellValueChanged += (_, e) => { if (e.RowIndex >= 0) _fields.InvalidateRow(e.RowIndex); };
 
         _title.Text = record.Title; _username.Text = record.Username; _email.Text = record.Email; _password.Text = record.Password;
         _website.Text = record.WebsiteUrl; _favorite.Checked = record.IsFavorite; _totp.Text = record.TotpSeed;
