@@ -30,15 +30,15 @@ internal sealed class LicenseStatusForm : Form
         stack.Controls.Add(Theme.Label("Customer email (optional)", false)); stack.Controls.Add(_email);
         _buttons.Controls.AddRange(new Control[]
         {
-            Theme.Button("Activate", async (_, _) => await RunAsync(async () => Show(await _service.ActivateAsync(_key.Text, _email.Text)))),
-            Theme.Button("Refresh", async (_, _) => await RunAsync(async () => Show(await _service.RefreshAsync()))),
-            Theme.Button("Deactivate", async (_, _) => await RunAsync(async () => Show(await _service.DeactivateAsync()))),
+            Theme.Button("Activate", async (_, _) => await RunAsync(async () => Display(await _service.ActivateAsync(_key.Text, _email.Text)))),
+            Theme.Button("Refresh", async (_, _) => await RunAsync(async () => Display(await _service.RefreshAsync()))),
+            Theme.Button("Deactivate", async (_, _) => await RunAsync(async () => Display(await _service.DeactivateAsync()))),
             Theme.Button("Purchase", (_, _) => Purchase()),
             Theme.Button("Close", (_, _) => Close())
         });
         stack.Controls.Add(_buttons);
         Controls.Add(stack);
-        Shown += async (_, _) => await RunAsync(async () => Show(await _service.GetStatusAsync()));
+        Shown += async (_, _) => await RunAsync(async () => Display(await _service.GetStatusAsync()));
     }
 
     /// <summary>
@@ -53,14 +53,14 @@ internal sealed class LicenseStatusForm : Form
         finally { if (!IsDisposed) _buttons.Enabled = true; }
     }
 
-    private void Show(SecretsManagerLicenseOperationResult result)
+    private void Display(SecretsManagerLicenseOperationResult result)
     {
-        Show(result.Status);
+        Display(result.Status);
         if (!result.Succeeded && result.Code is not null) _status.Text += $"\nResult code: {result.Code}";
         else if (result.Succeeded) _key.Clear();
     }
 
-    private void Show(SecretsManagerLicenseStatus status)
+    private void Display(SecretsManagerLicenseStatus status)
     {
         if (IsDisposed) return;
         _status.Text = $"State: {status.State}{(status.HasPaidEntitlement ? " (paid)" : "")}\n{status.Message}"
