@@ -8,13 +8,9 @@ public static class CategoryRules
     public static bool CanReparent(IEnumerable<VaultCategory> categories, Guid categoryId, Guid? newParentId)
     {
         if (newParentId is not Guid target) return true;
-        var byId = categories.ToDictionary(c => c.Id);
-        if (!byId.ContainsKey(target)) return false;
-        // Walking up from the new parent must not pass through the category being moved.
-        var seen = new HashSet<Guid>();
-        for (Guid? current = target; current is Guid id && seen.Add(id); current = byId.TryGetValue(id, out var c) ? c.ParentId : null)
-            if (id == categoryId) return false;
-        return true;
+        // The new parent must exist, and walking up from it must not pass the category being moved.
+        var lineage = SelfAndAncestors(categories, target).ToList();
+        return lineage.Count > 0 && lineage.All(c => c.Id != categoryId);
     }
 
     public static void Reparent(IEnumerable<VaultCategory> categories, Guid categoryId, Guid? newParentId)
@@ -32,5 +28,17 @@ public static class CategoryRules
     {
         foreach (var record in data.Records.Where(r => r.CategoryId == categoryId)) record.CategoryId = replacementId;
         data.Categories.RemoveAll(c => c.Id == categoryId);
+    }
+
+    /// <summary>
+    /// The category, then its parent and so on up to the root. The walk stops at an unknown id, and
+    /// the seen set stops a malformed parent cycle from looping forever.
+    /// </summary>
+    internal static IEnumerable<VaultCategory> SelfAndAncestors(IEnumerable<VaultCategory> categories, Guid? id)
+    {
+        var byId = categories.ToDictionary(c => c.Id);
+        var seen = new HashSet<Guid>();
+        for (var current = id; current is Guid value && byId.TryGetValue(value, out var category) && seen.Add(value); current = category.ParentId)
+            yield return category;
     }
 }

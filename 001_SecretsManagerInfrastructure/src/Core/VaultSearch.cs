@@ -19,27 +19,14 @@ public static class VaultSearch
     /// The names from the root down, such as "Work / Servers"; an unknown id gives an empty path.
     /// </summary>
     public static string CategoryPath(IEnumerable<VaultCategory> categories, Guid id)
-    {
-        var byId = categories.ToDictionary(c => c.Id);
-        var names = new List<string>();
-        // The seen set stops a malformed parent cycle from looping forever.
-        var seen = new HashSet<Guid>();
-        for (Guid? current = id; current is Guid value && byId.TryGetValue(value, out var category) && seen.Add(value); current = category.ParentId)
-            names.Insert(0, category.Name);
-        return string.Join(" / ", names);
-    }
+        => string.Join(" / ", CategoryRules.SelfAndAncestors(categories, id).Reverse().Select(c => c.Name));
 
     /// <summary>
     /// A record belongs to a category when its own category is that one or any of its
     /// subcategories, as the tree's counts take it.
     /// </summary>
     private static bool InCategory(List<VaultCategory> categories, Guid? recordCategory, Guid id)
-    {
-        var seen = new HashSet<Guid>();
-        for (var current = recordCategory; current is Guid value && seen.Add(value); current = categories.FirstOrDefault(c => c.Id == value)?.ParentId)
-            if (value == id) return true;
-        return false;
-    }
+        => CategoryRules.SelfAndAncestors(categories, recordCategory).Any(c => c.Id == id);
 
     private static bool Matches(List<VaultCategory> categories, SecretRecord record, string text)
     {
