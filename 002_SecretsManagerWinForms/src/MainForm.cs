@@ -172,6 +172,9 @@ internal sealed class MainForm : Form
             var captured = field;
             menu.Items.Add(field.IsSensitive ? $"🔒 {field.Label}" : field.Label, null, (_, _) => CopySecureValue(captured.Value));
         }
+        // The menu is built anew on each click, so it is disposed once it closes; the dispose is
+        // posted so that the clicked item's handler still runs first.
+        menu.Closed += (_, _) => menu.BeginInvoke(menu.Dispose);
         menu.Show(Cursor.Position);
     }
 
