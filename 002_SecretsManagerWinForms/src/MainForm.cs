@@ -173,7 +173,8 @@ internal sealed class MainForm : Form
             menu.Items.Add(field.IsSensitive ? $"🔒 {field.Label}" : field.Label, null, (_, _) => CopySecureValue(captured.Value));
         }
         // The menu is built anew on each click, so it is disposed once it closes; the dispose is
-        // posted so that the clicked item's handler still runs first.
+        // posted so that the clicked item's handler still runs first, and through the menu itself
+        // because this window may already be disposed by a lock.
         menu.Closed += (_, _) => menu.BeginInvoke(menu.Dispose);
         menu.Show(Cursor.Position);
     }
