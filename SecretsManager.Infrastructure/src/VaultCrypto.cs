@@ -98,13 +98,13 @@ public sealed class VaultCryptography
         var header = ParseHeader(fileBytes);
         var kdf = new VaultKdfParameters(header.Salt, header.MemoryKiB, header.Iterations, header.Parallelism);
         var (encryptionKey, fingerprintKey, passwordReuseKey) = DeriveSubkeys(masterPassword, kdf);
-        var ciphertext = new byte[header.CiphertextLength];
+        var plaintext = new byte[header.CiphertextLength];
         try
         {
-            DecryptPayload(fileBytes, header, encryptionKey, ciphertext);
+            DecryptPayload(fileBytes, header, encryptionKey, plaintext);
             // Validation runs only on authenticated plaintext, so a format error here means the
             // data is well-signed but unparseable or invalid, not tampered.
-            var data = DeserializeAndValidate(ciphertext);
+            var data = DeserializeAndValidate(plaintext);
             return new VaultSession(data, encryptionKey, fingerprintKey, passwordReuseKey, kdf);
         }
         catch
@@ -116,7 +116,7 @@ public sealed class VaultCryptography
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(ciphertext);
+            CryptographicOperations.ZeroMemory(plaintext);
         }
     }
 
@@ -135,16 +135,16 @@ public sealed class VaultCryptography
         {
             throw new VaultAuthenticationException();
         }
-        var ciphertext = new byte[header.CiphertextLength];
+        var plaintext = new byte[header.CiphertextLength];
         try
         {
-            DecryptPayload(fileBytes, header, session.EncryptionKey, ciphertext);
-            DeserializeAndValidate(ciphertext);
+            DecryptPayload(fileBytes, header, session.EncryptionKey, plaintext);
+            DeserializeAndValidate(plaintext);
         }
         finally
         {
             // The decrypted plaintext is used only as a check and is wiped straight away.
-            CryptographicOperations.ZeroMemory(ciphertext);
+            CryptographicOperations.ZeroMemory(plaintext);
         }
         }
         finally { CryptographicOperations.ZeroMemory(header.Salt); }
