@@ -1,6 +1,6 @@
 using System;
 using System.Security.Cryptography;
-using Argon2Argon2id = Konscious.Security.Cryptography.Argon2id;
+using Konscious.Security.Cryptography;
 
 namespace SecretsManager.Infrastructure.Security;
 
@@ -24,7 +24,7 @@ public sealed class LocalDataProtector : ILocalDataProtector
     private static readonly byte[] Salt = "SM-Local-Data-Protection-v1"u8.ToArray();
     private readonly Lazy<byte[]> _key = new(() =>
     {
-        using var argon2 = new Argon2Argon2id(System.Text.Encoding.UTF8.GetBytes(Environment.UserDomainName + "\\" + Environment.UserName + "@" + Environment.MachineName))
+        using var argon2 = new Argon2id(System.Text.Encoding.UTF8.GetBytes(Environment.UserDomainName + "\\" + Environment.UserName + "@" + Environment.MachineName))
         { Salt = Salt, MemorySize = 8192, Iterations = 2, DegreeOfParallelism = 1 };
         return argon2.GetBytes(32);
     });
@@ -40,7 +40,7 @@ public sealed class LocalDataProtector : ILocalDataProtector
 
     public byte[] Unprotect(ReadOnlySpan<byte> ciphertext)
     {
-        if (ciphertext.Length < NonceLength + TagLength) throw new System.IO.InvalidDataException("The protected data is truncated.");
+        if (ciphertext.Length < NonceLength + TagLength) throw new InvalidDataException("The protected data is truncated.");
         var plaintext = new byte[ciphertext.Length - NonceLength - TagLength];
         try
         {
@@ -48,6 +48,6 @@ public sealed class LocalDataProtector : ILocalDataProtector
             aes.Decrypt(ciphertext[..NonceLength], ciphertext.Slice(NonceLength, plaintext.Length), ciphertext[^TagLength..], plaintext);
             return plaintext;
         }
-        catch (AuthenticationTagMismatchException) { throw new System.IO.InvalidDataException("The protected data was altered or belongs to another user."); }
+        catch (AuthenticationTagMismatchException) { throw new InvalidDataException("The protected data was altered or belongs to another user."); }
     }
 }
