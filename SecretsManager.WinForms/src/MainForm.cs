@@ -169,8 +169,7 @@ internal sealed class MainForm : Form
         foreach (var field in rec.CustomFields)
         {
             // Each menu item copies the value of its own field.
-            var captured = field;
-            menu.Items.Add(field.IsSensitive ? $"🔒 {field.Label}" : field.Label, null, (_, _) => CopySecureValue(captured.Value));
+            menu.Items.Add(field.IsSensitive ? $"🔒 {field.Label}" : field.Label, null, (_, _) => CopySecureValue(field.Value));
         }
         // The menu is built anew on each click, so it is disposed once it closes; the dispose is
         // posted so that the clicked item's handler still runs first, and through the menu itself
@@ -261,7 +260,7 @@ internal sealed class MainForm : Form
     private Dictionary<Guid, int> BuildCategoryCounts()
     {
         // Every category starts at 0 so categories with no records still get an entry.
-        var categories = _session.Data.Categories.ToDictionary(c => c.Id, _ => 0);
+        var counts = _session.Data.Categories.ToDictionary(c => c.Id, _ => 0);
         var byId = _session.Data.Categories.ToDictionary(c => c.Id);
         foreach (var record in _session.Data.Records)
         {
@@ -272,12 +271,12 @@ internal sealed class MainForm : Form
             // Example: a record in C, with C under B and B under A, adds 1 to C, B and A.
             while (current is Guid id && byId.TryGetValue(id, out var category) && seen.Add(id))
             {
-                categories[id]++;
+                counts[id]++;
                 current = category.ParentId;
             }
         }
 
-        return categories;
+        return counts;
     }
 
     private void RefreshRecords()
@@ -301,7 +300,7 @@ internal sealed class MainForm : Form
         // The free-tier figure is capped at 10 for display, so a vault already over the limit
         // shows 10/10.
         _status.Text = _records.Items.Count == 0 ? "No records match this view." :
-            $"{_records.Items.Count} shown • {_session.Data.Records.Count} total • {(entitlement.IsPaid ? (entitlement.Environment == "Development" ? "Paid development entitlement" : "Paid") : $"Free tier: {Math.Min(_session.Data.Records.Count, 10)}/10")} • {_path}";
+            $"{_records.Items.Count} shown • {_session.Data.Records.Count} total • {(entitlement.IsPaid ? (entitlement.Environment == "Development" ? "Paid development entitlement" : "Paid") : $"Free tier: {Math.Min(_session.Data.Records.Count, RecordLimitPolicy.FreeTierRecordLimit)}/{RecordLimitPolicy.FreeTierRecordLimit}")} • {_path}";
     }
 
     /// <summary>
