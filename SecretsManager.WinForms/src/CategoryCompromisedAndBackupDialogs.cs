@@ -21,14 +21,14 @@ internal sealed class CategoryDialog : Form
         // duplicate record Id would make ToDictionary throw while the dialog is being built.
         _originalAssignments = vault.Records.ToDictionary(r => r.Id, r => r.CategoryId);
         Text = "Categories and Subcategories"; Width = 620; Height = 500; StartPosition = FormStartPosition.CenterParent; AppIcon.Apply(this);
-        var p = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, Padding = new Padding(6) };
-        p.Controls.AddRange(new Control[]
+        var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, Padding = new Padding(6) };
+        actions.Controls.AddRange(new Control[]
         {
             Theme.Button("Add root", (_,_) => Add(null)), Theme.Button("Add child", (_,_) => Add(SelectedId())),
             Theme.Button("Rename", (_,_) => Rename()), Theme.Button("Move…", (_,_) => MoveCategory()),
             Theme.Button("Delete…", (_,_) => Delete()), Theme.Button("Done", (_,_) => { DialogResult = DialogResult.OK; Close(); })
         });
-        Controls.Add(_list); Controls.Add(p); RefreshList();
+        Controls.Add(_list); Controls.Add(actions); RefreshList();
     }
     private Guid? SelectedId() => _list.SelectedItem is Item i ? i.Id : null;
     private void Add(Guid? parent)
@@ -44,11 +44,11 @@ internal sealed class CategoryDialog : Form
     private void Rename()
     {
         if (SelectedId() is not Guid id) return;
-        var c = Categories.First(c => c.Id == id);
-        using var prompt = new TextPromptForm("Rename category", "New name:", c.Name, false);
+        var category = Categories.First(c => c.Id == id);
+        using var prompt = new TextPromptForm("Rename category", "New name:", category.Name, false);
         if (prompt.ShowDialog(this) != DialogResult.OK) return;
         var name = prompt.Value.Trim(); if (name.Length == 0) { MessageBox.Show(this, "Enter a category name."); return; }
-        c.Name = name; RefreshList();
+        category.Name = name; RefreshList();
     }
     private void MoveCategory()
     {
@@ -67,7 +67,7 @@ internal sealed class CategoryDialog : Form
     private void Delete()
     {
         if (SelectedId() is not Guid id) return;
-        var c = Categories.First(c => c.Id == id);
+        var category = Categories.First(c => c.Id == id);
         // A category is deleted only once it has no children. Otherwise the children would keep a
         // ParentId that points at nothing.
         if (Categories.Any(c => c.ParentId == id)) { MessageBox.Show(this, "Move or delete child categories first."); return; }
@@ -81,7 +81,7 @@ internal sealed class CategoryDialog : Form
             if (target.ShowDialog(this) != DialogResult.OK) return;
             replacement = target.SelectedCategoryId;
         }
-        if (MessageBox.Show(this, affected == 0 ? "Delete empty category '" + c.Name + "'?" : $"Delete '{c.Name}' and move {affected} record(s) to the selected destination?\n\nNo records will be deleted.", "Confirm category deletion", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+        if (MessageBox.Show(this, affected == 0 ? "Delete empty category '" + category.Name + "'?" : $"Delete '{category.Name}' and move {affected} record(s) to the selected destination?\n\nNo records will be deleted.", "Confirm category deletion", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
         // This runs only after the confirmation box. The records are moved to the replacement,
         // which may be null, rather than deleted.
         CategoryRules.Delete(_vault, id, replacement);
@@ -136,7 +136,7 @@ internal sealed class CompromisedDialog : Form
         using var prompt = new CompromisedPromptForm(); if (prompt.ShowDialog(this) != DialogResult.OK) return;
         // The password is turned into a fingerprint with the session's key before any duplicate
         // check. The entry stores only the fingerprint and never the plain text.
-        string fingerprint = prompt.ConsumeFingerprint(_session.FingerprintKey.AsSpan());
+        string fingerprint = prompt.ConsumeFingerprint(_session.FingerprintKey);
         // Duplicates are found by comparing fingerprints, because the stored entries have no plain
         // password to compare against.
         if (CompromisedPasswordService.ContainsFingerprint(fingerprint, _session.Data.CompromisedPasswords)) { MessageBox.Show(this, "That password is already on the list."); return; }
